@@ -76,14 +76,14 @@ namespace Galreria.Pos
                 catch (OperationCanceledException)
                 {
                     // Telling the caller's token from the timeout: the user's cancel gives
-                    // Unknown, timer expiry gives Timeout, and both need reconciliation only once
+                    // Unknown, timer expiry gives TimedOut, and both need reconciliation only once
                     // the hardware call started.
                     bool userCancellation = cancellationToken.IsCancellationRequested;
                     result = Failure(request.CorrelationId,
                         hardwareCallStarted
-                            ? (userCancellation ? PosTransactionState.Unknown : PosTransactionState.Timeout)
+                            ? (userCancellation ? PosTransactionState.Unknown : PosTransactionState.TimedOut)
                             : PosTransactionState.Cancelled,
-                        userCancellation ? PosErrorCode.CustomerCancelled : PosErrorCode.Timeout,
+                        userCancellation ? PosErrorCode.CustomerCancelled : PosErrorCode.TimedOut,
                         userCancellation ? "عملیات لغو شد." : "مهلت پاسخ کارتخوان پایان یافت.",
                         hardwareCallStarted);
                 }

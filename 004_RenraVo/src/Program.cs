@@ -113,7 +113,7 @@ namespace RenraVo
             {
                 Provider = (PosProvider)(int)s["provider"],
                 Kind = string.Equals((string)s["kind"], "serial", StringComparison.OrdinalIgnoreCase)
-                    ? PosConnectionKind.Serial : PosConnectionKind.Ip,
+                    ? PosConnectionKind.Serial : PosConnectionKind.Lan,
                 Ip = (string)s["ip"],
                 Port = (int?)s["port"] ?? 0,
                 SerialPort = (string)s["serialPort"],

@@ -42,20 +42,20 @@ namespace PosConnector.Providers
             }
             catch (Exception exception) { return PosSaleResult.Uncertain(Provider, "نتیجه پرداخت کارتخوان PAX قطعی نیست؛ تراکنش را تطبیق دهید.", exception); }
 
-            // transactionResult may be null, in which case code stays null and Done_Success alone
-            // does not count as approved or declined.
+            // transactionResult may be null, in which case code stays null and Ok alone does not
+            // count as approved, nor NOK alone as declined.
             var code = transactionResult == null ? (int?)null : transactionResult.P39_ActionCode;
-            var approved = IsBankApproved(commandResult == CommandResult.Done_Success, code);
+            var approved = IsBankApproved(commandResult == CommandResult.Ok, code);
             PosOutcome outcome;
             if (approved)
             {
                 outcome = PosOutcome.Approved;
             }
-            else if (commandResult == CommandResult.TransactionInitializationErr || commandResult == CommandResult.SerialPortOpenErr)
+            else if (commandResult == CommandResult.SerialPortError)
             {
                 outcome = PosOutcome.NotSent;
             }
-            else if (commandResult == CommandResult.TransactionErr_UserOperationWasCancelled || commandResult == CommandResult.TransactionErr_TimeOutOperationWasCancelled || (commandResult == CommandResult.Done_Success && code.HasValue))
+            else if (commandResult == CommandResult.CanceledByUser || (commandResult == CommandResult.NOK && code.HasValue))
             {
                 outcome = PosOutcome.Declined;
             }
@@ -70,7 +70,7 @@ namespace PosConnector.Providers
                 ProviderCode = commandResult.ToString(),
                 ReasonCode = code.HasValue ? code.Value.ToString() : null,
                 Message = approved ? "عملیات پرداخت با موفقیت انجام شد"
-                    : commandResult == CommandResult.Done_Success ? "پاسخ بانکی کارتخوان پرداخت را تأیید نکرده است؛ تراکنش را پیش از پرداخت مجدد بررسی کنید."
+                    : commandResult == CommandResult.NOK ? "پاسخ بانکی کارتخوان پرداخت را تأیید نکرده است؛ تراکنش را پیش از پرداخت مجدد بررسی کنید."
                     : commandResult.ToString(),
                 TerminalId = "PAX|COM|" + Settings.ComNumber.ToString(),
                 ReferenceNumber = transactionResult == null ? null : transactionResult.P37_RetrievalReferenceNumber,

@@ -57,8 +57,8 @@ namespace PosConnector.Providers
             PosOutcome outcome;
             switch (result.State)
             {
-                case PosTransactionState.ApprovedPendingReconcile:
-                case PosTransactionState.Reconciled:
+                case PosTransactionState.Approved:
+                case PosTransactionState.Completed:
                     // Approved only when the full amount was approved and no reconciliation is
                     // pending; a partial amount becomes uncertain.
                     outcome = (result.ApprovedAmount == request.Amount && !result.RequiresReconciliation)
@@ -72,7 +72,7 @@ namespace PosConnector.Providers
                 case PosTransactionState.Failed:
                     // Only communication errors and timeouts are treated as never sent; any other
                     // failure stays uncertain.
-                    outcome = (result.ErrorCode == PosErrorCode.CommunicationError || result.ErrorCode == PosErrorCode.Timeout)
+                    outcome = (result.ErrorCode == PosErrorCode.ConnectionLost || result.ErrorCode == PosErrorCode.TimedOut)
                         ? PosOutcome.NotSent
                         : PosOutcome.Uncertain;
                     break;
