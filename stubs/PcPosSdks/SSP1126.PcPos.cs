@@ -66,7 +66,7 @@ namespace SSP1126.PcPos.BaseClasses
         private sealed class NetworkChannel
         {
             internal readonly string Ip;
-            internal int Port;
+            internal int Port = 0;
 
             internal NetworkChannel(string ip)
             {
