@@ -57,7 +57,7 @@ namespace PosBridge.Tests
         [Fact]
         public async Task InquiryFindsThePaymentAndALateApproval()
         {
-            var adapter = new SimulatorPosAdapter(new[] { Scenario(PosSimulatorScenarioKind.SuccessfulPayment), new PosSimulatorScenario { Name = "late", Kind = PosSimulatorScenarioKind.LateApproval, DelayMilliseconds = 400 } });
+            var adapter = new SimulatorPosAdapter(new[] { Scenario(PosSimulatorScenarioKind.SuccessfulPayment), new PosSimulatorScenario { Name = "late", Kind = PosSimulatorScenarioKind.LateApproval, DelayMilliseconds = 1500 } });
             var service = new PosPaymentService(adapter);
             var paid = await service.PayAsync(new PosPaymentRequest { CorrelationId = "paid", Amount = 8000 });
             var found = await service.InquiryAsync(new PosInquiryRequest { CorrelationId = "inq-paid", OriginalCorrelationId = "paid" });
@@ -66,7 +66,7 @@ namespace PosBridge.Tests
             Assert.Equal(8000, found.ApprovedAmount);
 
             adapter.ActiveScenarioName = "late";
-            var timedOut = await service.PayAsync(new PosPaymentRequest { CorrelationId = "late", Amount = 9000, TimeoutMilliseconds = 100 });
+            var timedOut = await service.PayAsync(new PosPaymentRequest { CorrelationId = "late", Amount = 9000, TimeoutMilliseconds = 1000 });
             Assert.Equal(PosTransactionState.TimedOut, timedOut.State);
             Assert.Equal(PosErrorCode.TimedOut, timedOut.ErrorCode);
             Assert.True(timedOut.RequiresReconciliation);
