@@ -20,15 +20,15 @@ namespace Nortalia.PosCommunicatorLib
 		}
 
 		/// <summary>
-		/// These hold values from the last parsed reply and are never reset, so a reply missing a
-		/// field reuses the previous command's value.
+		/// These hold values from the last parsed reply; ParseResponse resets them first, so a reply
+		/// missing a field never reuses the previous command's value.
 		/// </summary>
 		private string msgNum = "";
 		private string refNum = "";
 		private string dateTime = "";
 		/// <summary>
-		/// Starts as "-1" so a first reply without field 39 parses as -1, which falls through to
-		/// the Bank branch and returns NOK.
+		/// Reset to "-1" so a reply without field 39 parses as -1, which falls through to the Bank
+		/// branch and returns NOK.
 		/// </summary>
 		private string errCode = "-1";
 
@@ -123,7 +123,8 @@ namespace Nortalia.PosCommunicatorLib
 					}
 					catch
 					{
-						// Returns without acknowledging or closing the port.
+						SendSuccessORError(serialPort, false);
+						serialPort.Close();
 						return CommandResult.UnknownError;
 					}
 
@@ -341,6 +342,8 @@ namespace Nortalia.PosCommunicatorLib
 					}
 					catch
 					{
+						SendSuccessORError(serialPort, false);
+						serialPort.Close();
 						return CommandResult.UnknownError;
 					}
 
@@ -582,6 +585,10 @@ namespace Nortalia.PosCommunicatorLib
 		/// </summary>
 		private bool ParseResponse(byte[] responseData)
 		{
+			msgNum = "";
+			refNum = "";
+			dateTime = "";
+			errCode = "-1";
 			int psn = 4;
 			if (psn + 4 > responseData.Length)
 			{

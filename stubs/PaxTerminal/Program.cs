@@ -1,7 +1,8 @@
 // Stand-in for the PAX card terminal on the serial line that PosCommunicator drives. It opens a
 // pseudo-terminal and links the name given (COM1..COM10) in the current folder to it, so a
 // SerialPort of that name opened from this folder reaches it. It answers each purchase or refund
-// with trace and reference numbers from a running counter, the time now and an action code.
+// with trace and reference numbers from a running counter, the time now and an action code, or
+// with no action code (field 39 left out) when that is given as "-".
 using System;
 using System.IO;
 using System.Runtime.InteropServices;
@@ -120,11 +121,12 @@ namespace PaxTerminal
         private static string Answer(string actionCode)
         {
             int number = ++_counter;
+            bool withActionCode = actionCode != "-";
             string fields = Field(11, number.ToString("000000"))
                 + Field(12, DateTime.Now.ToString("yyMMddHHmmss"))
                 + Field(37, (500000000000L + number).ToString())
-                + Field(39, actionCode);
-            string body = "0004" + fields;
+                + (withActionCode ? Field(39, actionCode) : "");
+            string body = (withActionCode ? "0004" : "0003") + fields;
             return body.Length.ToString("0000") + body;
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using Nortalia.PosCommunicatorLib;
 using Xunit;
 
@@ -73,6 +74,34 @@ namespace PosBridge.Tests
                 Assert.Equal("000001", transaction.P11_SystemTraceAuditNumber);
                 Assert.Equal("500000000001", transaction.P37_RetrievalReferenceNumber);
                 Assert.Equal(code.HasValue, transaction.P12_LocalTransactionDateAndTime.HasValue);
+            }
+        }
+
+        [Fact]
+        public void ReplyWithoutAnActionCodeIsNotOkAfterAnApproval()
+        {
+            var communicator = new PosCommunicator(COMPort.COM6);
+            using (new Terminal(Directory.GetCurrentDirectory(), 6))
+            {
+                Assert.Equal(CommandResult.Ok, communicator.SendPurchaseCommand(4000, out _));
+            }
+            using (new Terminal(Directory.GetCurrentDirectory(), 6, "-"))
+            {
+                Assert.Equal(CommandResult.NOK, communicator.SendPurchaseCommand(4000, out var transaction));
+                Assert.Equal(-1, transaction.P39_ActionCode);
+            }
+        }
+
+        [Fact]
+        public void ActionCodeThatIsNotANumberClosesThePort()
+        {
+            using (new Terminal(Directory.GetCurrentDirectory(), 7, "AB"))
+            {
+                var line = new FileInfo("COM7").LinkTarget;
+                var communicator = new PosCommunicator(COMPort.COM7);
+                Assert.Equal(CommandResult.UnknownError, communicator.SendPurchaseCommand(4000, out _));
+                Assert.Equal(CommandResult.UnknownError, communicator.SendRefundCommand(1, null, out _));
+                Assert.DoesNotContain(line, Directory.GetFiles("/proc/self/fd").Select(fd => new FileInfo(fd).LinkTarget));
             }
         }
     }
