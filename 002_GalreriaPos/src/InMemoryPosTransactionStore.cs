@@ -103,7 +103,8 @@ namespace Galreria.Pos
         }
 
         /// <summary>
-        /// Only the first result is kept; later calls return without touching state or waiters.
+        /// Only the first result, a null one included, is kept; later calls return without touching
+        /// state or waiters.
         /// </summary>
         public void Complete(string correlationId, PosPaymentResult result)
         {
@@ -114,7 +115,7 @@ namespace Galreria.Pos
             }
             lock (snapshot.SyncRoot)
             {
-                if (snapshot.Result != null)
+                if (snapshot.Result != null || snapshot.Completion.Task.IsCompleted)
                 {
                     return;
                 }

@@ -192,10 +192,11 @@ namespace Galreria.Pos
             // this wait is cancelled.
             if (scenario.Kind == PosSimulatorScenarioKind.LateApproval || scenario.Kind == PosSimulatorScenarioKind.SuccessAfterTimeout)
             {
-                ScheduleLateApproval(request, scenario);
-                // With the default 5000 ms delay the caller waits about 5000 ms here and again
-                // below, about 10000 ms in all, while the late approval lands at about 5000 ms.
+                Task<PosPaymentResult> lateApproval = ScheduleLateApproval(request, scenario);
+                // With the default 5000 ms delay the caller waits about 5000 ms, as long as the
+                // late approval takes, and a caller still waiting then gets that approval.
                 await Task.Delay(Math.Max(100, scenario.DelayMilliseconds), cancellationToken).ConfigureAwait(false);
+                return (await lateApproval.ConfigureAwait(false)).Clone();
             }
             if (scenario.DelayMilliseconds > 0)
             {
@@ -465,14 +466,14 @@ namespace Galreria.Pos
         }
 
         /// <summary>
-        /// Fire-and-forget: after the delay an approved result marked for reconciliation is written
-        /// for the request's correlation id, whatever the caller did in between.
+        /// After the delay an approved result marked for reconciliation is written for the
+        /// request's correlation id, whatever the caller did in between, and the task gives it.
         /// </summary>
-        private void ScheduleLateApproval(PosPaymentRequest request, PosSimulatorScenario scenario)
+        private Task<PosPaymentResult> ScheduleLateApproval(PosPaymentRequest request, PosSimulatorScenario scenario)
         {
             // Delays below 100 ms are raised to 100, matching the wait in PayAsync.
             int delay = Math.Max(100, scenario.DelayMilliseconds);
-            Task.Run(async () =>
+            return Task.Run(async () =>
             {
                 // No cancellation token is passed, so the late approval lands even when the
                 // payment call was cancelled.
@@ -485,6 +486,7 @@ namespace Galreria.Pos
                 PosPaymentResult result = BuildPaymentResult(request, approved);
                 result.RequiresReconciliation = true;
                 _knownResults[request.CorrelationId] = result;
+                return result;
             });
         }
 

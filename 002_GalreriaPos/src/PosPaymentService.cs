@@ -56,119 +56,129 @@ namespace Galreria.Pos
                 return clone;
             }
 
-            Transition(request.CorrelationId, PosTransactionState.Created, "درخواست ایجاد شد.");
-            Transition(request.CorrelationId, PosTransactionState.Sending, "درخواست به adapter ارسال شد.");
-            bool hardwareCallStarted = false;
-            int timeout = request.TimeoutMilliseconds > 0 ? request.TimeoutMilliseconds : 185000;
-            PosPaymentResult result;
-            using (CancellationTokenSource timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            try
             {
-                timeoutSource.CancelAfter(timeout);
-                try
+                Transition(request.CorrelationId, PosTransactionState.Created, "درخواست ایجاد شد.");
+                Transition(request.CorrelationId, PosTransactionState.Sending, "درخواست به adapter ارسال شد.");
+                bool hardwareCallStarted = false;
+                int timeout = request.TimeoutMilliseconds > 0 ? request.TimeoutMilliseconds : 185000;
+                PosPaymentResult result;
+                using (CancellationTokenSource timeoutSource = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
                 {
-                    Transition(request.CorrelationId, PosTransactionState.WaitingForCard, "در انتظار پاسخ کارتخوان.");
-                    timeoutSource.Token.ThrowIfCancellationRequested();
-                    // Set just before the call: after this point the terminal may have charged the
-                    // card, so a failure becomes uncertain rather than failed.
-                    hardwareCallStarted = true;
-                    result = await _adapter.PayAsync(request.Clone(), timeoutSource.Token).ConfigureAwait(false);
+                    timeoutSource.CancelAfter(timeout);
+                    try
+                    {
+                        Transition(request.CorrelationId, PosTransactionState.WaitingForCard, "در انتظار پاسخ کارتخوان.");
+                        timeoutSource.Token.ThrowIfCancellationRequested();
+                        // Set just before the call: after this point the terminal may have charged the
+                        // card, so a failure becomes uncertain rather than failed.
+                        hardwareCallStarted = true;
+                        result = await _adapter.PayAsync(request.Clone(), timeoutSource.Token).ConfigureAwait(false);
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        // Telling the caller's token from the timeout: the user's cancel gives
+                        // Unknown, timer expiry gives TimedOut, and both need reconciliation only once
+                        // the hardware call started.
+                        bool userCancellation = cancellationToken.IsCancellationRequested;
+                        result = Failure(request.CorrelationId,
+                            hardwareCallStarted
+                                ? (userCancellation ? PosTransactionState.Unknown : PosTransactionState.TimedOut)
+                                : PosTransactionState.Cancelled,
+                            userCancellation ? PosErrorCode.CustomerCancelled : PosErrorCode.TimedOut,
+                            userCancellation ? "عملیات لغو شد." : "مهلت پاسخ کارتخوان پایان یافت.",
+                            hardwareCallStarted);
+                    }
+                    catch (IOException exception)
+                    {
+                        // A lost connection can hide a completed charge, so it always needs
+                        // reconciliation.
+                        result = Failure(request.CorrelationId, PosTransactionState.ConnectionLost, PosErrorCode.ConnectionLost, exception.Message, true);
+                    }
+                    catch (Exception exception)
+                    {
+                        result = Failure(request.CorrelationId, hardwareCallStarted ? PosTransactionState.Unknown : PosTransactionState.Failed, PosErrorCode.ProviderError, exception.Message, hardwareCallStarted);
+                    }
                 }
-                catch (OperationCanceledException)
+                result = NormalizeResponse(request, result);
+                // This check must come first, so an approval that is already uncertain never reaches
+                // the amount checks or posting.
+                if (result.IsApproved && result.RequiresReconciliation)
                 {
-                    // Telling the caller's token from the timeout: the user's cancel gives
-                    // Unknown, timer expiry gives TimedOut, and both need reconciliation only once
-                    // the hardware call started.
-                    bool userCancellation = cancellationToken.IsCancellationRequested;
-                    result = Failure(request.CorrelationId,
-                        hardwareCallStarted
-                            ? (userCancellation ? PosTransactionState.Unknown : PosTransactionState.TimedOut)
-                            : PosTransactionState.Cancelled,
-                        userCancellation ? PosErrorCode.CustomerCancelled : PosErrorCode.TimedOut,
-                        userCancellation ? "عملیات لغو شد." : "مهلت پاسخ کارتخوان پایان یافت.",
-                        hardwareCallStarted);
+                    // Fail closed: unclassified approval is never a financial commit.
+                    result = ReconciliationFailure(result, PosErrorCode.MalformedResponse, "پاسخ تأیید کارتخوان نامطمئن است؛ ثبت مالی نیاز به تطبیق دارد.");
                 }
-                catch (IOException exception)
+                if (result.IsApproved)
                 {
-                    // A lost connection can hide a completed charge, so it always needs
-                    // reconciliation.
-                    result = Failure(request.CorrelationId, PosTransactionState.ConnectionLost, PosErrorCode.ConnectionLost, exception.Message, true);
-                }
-                catch (Exception exception)
-                {
-                    result = Failure(request.CorrelationId, hardwareCallStarted ? PosTransactionState.Unknown : PosTransactionState.Failed, PosErrorCode.ProviderError, exception.Message, hardwareCallStarted);
-                }
-            }
-            result = NormalizeResponse(request, result);
-            // This check must come first, so an approval that is already uncertain never reaches
-            // the amount checks or posting.
-            if (result.IsApproved && result.RequiresReconciliation)
-            {
-                // Fail closed: unclassified approval is never a financial commit.
-                result = ReconciliationFailure(result, PosErrorCode.MalformedResponse, "پاسخ تأیید کارتخوان نامطمئن است؛ ثبت مالی نیاز به تطبیق دارد.");
-            }
-            if (result.IsApproved)
-            {
-                Transition(request.CorrelationId, PosTransactionState.Processing, "پاسخ تایید در حال تطبیق است.");
-                // An approval is committed only when amount, unit and reference all match; any
-                // mismatch turns it into a reconciliation case without posting.
-                if (result.ApprovedAmount != request.Amount)
-                {
-                    result = ReconciliationFailure(result, PosErrorCode.AmountMismatch, "مبلغ پاسخ کارتخوان با مبلغ درخواست یکسان نیست.");
-                }
-                else if (result.AmountUnit != request.AmountUnit)
-                {
-                    result = ReconciliationFailure(result, PosErrorCode.AmountUnitMismatch, "واحد مبلغ پاسخ کارتخوان با درخواست یکسان نیست.");
-                }
-                else if (!_store.TryClaimReference(request.CorrelationId, result.TerminalId, result.ReferenceNumber))
-                {
-                    result = ReconciliationFailure(result, PosErrorCode.DuplicateReference, "شماره مرجع قبلاً برای تراکنش دیگری ثبت شده است.");
+                    Transition(request.CorrelationId, PosTransactionState.Processing, "پاسخ تایید در حال تطبیق است.");
+                    // An approval is committed only when amount, unit and reference all match; any
+                    // mismatch turns it into a reconciliation case without posting.
+                    if (result.ApprovedAmount != request.Amount)
+                    {
+                        result = ReconciliationFailure(result, PosErrorCode.AmountMismatch, "مبلغ پاسخ کارتخوان با مبلغ درخواست یکسان نیست.");
+                    }
+                    else if (result.AmountUnit != request.AmountUnit)
+                    {
+                        result = ReconciliationFailure(result, PosErrorCode.AmountUnitMismatch, "واحد مبلغ پاسخ کارتخوان با درخواست یکسان نیست.");
+                    }
+                    else if (!_store.TryClaimReference(request.CorrelationId, result.TerminalId, result.ReferenceNumber))
+                    {
+                        result = ReconciliationFailure(result, PosErrorCode.DuplicateReference, "شماره مرجع قبلاً برای تراکنش دیگری ثبت شده است.");
+                    }
+                    else
+                    {
+                        Transition(request.CorrelationId, PosTransactionState.Approved, result.ResponseMessage);
+                        // The claim keeps financial posting to one time even if this code runs again
+                        // for the same id.
+                        if (approvedHandler != null && _store.TryClaimFinancialPosting(request.CorrelationId))
+                        {
+                            try
+                            {
+                                Transition(request.CorrelationId, PosTransactionState.FinancialPosting, "ثبت اثر مالی تاییدشده آغاز شد.");
+                                // The handler gets a copy, so its edits cannot change the result
+                                // stored and returned here.
+                                await approvedHandler(result.Clone(), cancellationToken).ConfigureAwait(false);
+                            }
+                            catch (Exception exception)
+                            {
+                                // The card was charged but posting failed; the result stays a
+                                // reconciliation case and is not marked Completed.
+                                result.State = PosTransactionState.ReconciliationRequired;
+                                result.ErrorCode = PosErrorCode.FinancialPostingFailed;
+                                result.ResponseMessage = "پرداخت تایید شد اما ثبت مالی کامل نشد: " + exception.Message;
+                                result.RequiresReconciliation = true;
+                                result.CompletedAtUtc = DateTime.UtcNow;
+                                Transition(request.CorrelationId, PosTransactionState.ReconciliationRequired, result.ResponseMessage);
+                            }
+                        }
+                        if (result.ErrorCode != PosErrorCode.FinancialPostingFailed)
+                        {
+                            result.State = PosTransactionState.Completed;
+                            // A normally committed payment remains Completed; no false
+                            // duplicate warning is exposed merely by handler claiming.
+                            result.ErrorCode = result.DuplicateCount > 1
+                                ? PosErrorCode.DuplicateResponse
+                                : PosErrorCode.Unknown;
+                            Transition(request.CorrelationId, PosTransactionState.Completed, "عملیات یک\u200Cبار تکمیل شد.");
+                        }
+                    }
                 }
                 else
                 {
-                    Transition(request.CorrelationId, PosTransactionState.Approved, result.ResponseMessage);
-                    // The claim keeps financial posting to one time even if this code runs again
-                    // for the same id.
-                    if (approvedHandler != null && _store.TryClaimFinancialPosting(request.CorrelationId))
-                    {
-                        try
-                        {
-                            Transition(request.CorrelationId, PosTransactionState.FinancialPosting, "ثبت اثر مالی تاییدشده آغاز شد.");
-                            // The handler gets a copy, so its edits cannot change the result
-                            // stored and returned here.
-                            await approvedHandler(result.Clone(), cancellationToken).ConfigureAwait(false);
-                        }
-                        catch (Exception exception)
-                        {
-                            // The card was charged but posting failed; the result stays a
-                            // reconciliation case and is not marked Completed.
-                            result.State = PosTransactionState.ReconciliationRequired;
-                            result.ErrorCode = PosErrorCode.FinancialPostingFailed;
-                            result.ResponseMessage = "پرداخت تایید شد اما ثبت مالی کامل نشد: " + exception.Message;
-                            result.RequiresReconciliation = true;
-                            result.CompletedAtUtc = DateTime.UtcNow;
-                            Transition(request.CorrelationId, PosTransactionState.ReconciliationRequired, result.ResponseMessage);
-                        }
-                    }
-                    if (result.ErrorCode != PosErrorCode.FinancialPostingFailed)
-                    {
-                        result.State = PosTransactionState.Completed;
-                        // A normally committed payment remains Completed; no false
-                        // duplicate warning is exposed merely by handler claiming.
-                        result.ErrorCode = result.DuplicateCount > 1
-                            ? PosErrorCode.DuplicateResponse
-                            : PosErrorCode.Unknown;
-                        Transition(request.CorrelationId, PosTransactionState.Completed, "عملیات یک\u200Cبار تکمیل شد.");
-                    }
+                    Transition(request.CorrelationId, result.State, result.ResponseMessage);
                 }
+                // Must run on every path after Begin, or callers waiting on a repeat request would
+                // never return.
+                _store.Complete(request.CorrelationId, result);
+                return result.Clone();
             }
-            else
+            catch (Exception exception)
             {
-                Transition(request.CorrelationId, result.State, result.ResponseMessage);
+                // A throwing subscriber or store must still complete the transaction, or repeat
+                // callers would wait forever; the card may have been charged by then.
+                _store.Complete(request.CorrelationId, Failure(request.CorrelationId, PosTransactionState.ReconciliationRequired, PosErrorCode.ReconciliationRequired, exception.Message, true));
+                throw;
             }
-            // Must run on every path after Begin, or callers waiting on a repeat request would
-            // never return.
-            _store.Complete(request.CorrelationId, result);
-            return result.Clone();
         }
 
         public Task<PosPaymentResult> ReverseAsync(PosReversalRequest request, CancellationToken cancellationToken = default(CancellationToken))

@@ -76,6 +76,30 @@ namespace PosBridge.Tests
         }
 
         [Fact]
+        public async Task LateApprovalReachesACallerStillWaiting()
+        {
+            var adapter = new SimulatorPosAdapter(new[] { new PosSimulatorScenario { Name = "late", Kind = PosSimulatorScenarioKind.LateApproval, DelayMilliseconds = 300 } });
+            var service = new PosPaymentService(adapter);
+            var paid = await service.PayAsync(new PosPaymentRequest { CorrelationId = "late", Amount = 9000 });
+            Assert.Equal(PosTransactionState.ReconciliationRequired, paid.State);
+            Assert.Equal(9000, paid.ApprovedAmount);
+            var found = await service.InquiryAsync(new PosInquiryRequest { CorrelationId = "inq-late", OriginalCorrelationId = "late" });
+            Assert.Equal(PosTransactionState.Approved, found.State);
+            Assert.Equal(paid.ReferenceNumber, found.ReferenceNumber);
+        }
+
+        [Fact]
+        public async Task ThrowingSubscriberStillCompletesTheTransaction()
+        {
+            var service = new PosPaymentService(new SimulatorPosAdapter());
+            service.StateChanged += (sender, transition) => { if (transition.To == PosTransactionState.Completed) throw new InvalidOperationException("screen down"); };
+            await Assert.ThrowsAsync<InvalidOperationException>(() => service.PayAsync(new PosPaymentRequest { CorrelationId = "shown", Amount = 5000 }));
+            var repeat = await service.PayAsync(new PosPaymentRequest { CorrelationId = "shown", Amount = 5000 }).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(PosTransactionState.ReconciliationRequired, repeat.State);
+            Assert.True(repeat.RequiresReconciliation);
+        }
+
+        [Fact]
         public async Task ReversalMarksTheOriginalReversed()
         {
             var service = new PosPaymentService(new SimulatorPosAdapter());
