@@ -54,7 +54,8 @@ namespace PosBridge.Tests
             Assert.Equal("تراکنش توسط دستگاه پوز ناموفق اعلام شد", new BehPardakhtResult { ReturnCode = "109" }.GetMessage());
 
             Assert.Equal("00", BehPardakhtResult.FromLibrary(new { ReturnCode = "0", ReqID = "r" }).ReturnCode);
-            Assert.Equal("00", BehPardakhtResult.FromLibrary(new { ReqID = "r" }).ReturnCode);
+            Assert.False(BehPardakhtResult.FromLibrary(new { ReqID = "r" }).IsSuccess());
+            Assert.False(BehPardakhtResult.FromLibrary(new { ReturnCode = "x1" }).IsSuccess());
             Assert.Equal("109", BehPardakhtResult.FromLibrary(new { ReturnCode = 109 }).ReturnCode);
         }
 

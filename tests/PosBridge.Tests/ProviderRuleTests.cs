@@ -31,6 +31,16 @@ namespace PosBridge.Tests
             Assert.Contains(hint, result.Message);
         }
 
+        [Theory]
+        [InlineData(PosProvider.Saman, -5)]
+        [InlineData(PosProvider.AsanPardakht, 0)]
+        public async Task TimeoutOfZeroOrLessFallsBackToTheDefault(PosProvider provider, int timeout)
+        {
+            var settings = new PosConnectionSettings { Provider = provider, Ip = "127.0.0.1", Port = 8888, TimeoutMilliseconds = timeout };
+            var result = await PosTerminalFactory.Create(settings).SaleAsync(new PosSaleRequest { Amount = 1000 });
+            Assert.Equal(PosOutcome.Approved, result.Outcome);
+        }
+
         [Fact]
         public void ReadTaggedValueFindsTheFirstMatchingLine()
         {

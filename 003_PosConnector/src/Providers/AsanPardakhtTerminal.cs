@@ -24,6 +24,7 @@ namespace PosConnector.Providers
         {
             PCPos pos = new PCPos();
             var handler = new Handler();
+            using var done = handler.Done;
             var connectionAttempted = false;
             TransactionResult result;
             try
@@ -53,9 +54,9 @@ namespace PosConnector.Providers
                     : PosSaleResult.NotSent(Provider, "اتصال به کارتخوان آسان\u200Cپرداخت برقرار نشد؛ پرداخت ارسال نشد.", ex);
             }
 
-            // If the timeout is zero the wait returns at once; the provider is then stopped and
-            // the sale reported Uncertain.
-            if (!handler.Done.WaitOne(Settings.TimeoutMilliseconds))
+            // A timeout of zero or less falls back to 120000 ms, as for Sadad; when it passes, the
+            // provider is stopped and the sale reported Uncertain.
+            if (!handler.Done.WaitOne(Settings.TimeoutMilliseconds > 0 ? Settings.TimeoutMilliseconds : 120000))
             {
                 TryStop(pos);
                 return PosSaleResult.Uncertain(Provider, "پاسخی از کارتخوان آسان\u200Cپرداخت در مهلت مقرر دریافت نشد؛ تراکنش را تطبیق دهید.");
@@ -95,13 +96,14 @@ namespace PosConnector.Providers
             {
                 if (Interlocked.CompareExchange(ref _completed, 1, 0) != 0) return;
                 Result = result;
-                Done.Set();
+                // A callback after the sale timed out finds the event already released.
+                try { Done.Set(); } catch (ObjectDisposedException) { }
             }
             public void OnFinish(string message)
             {
                 if (Interlocked.CompareExchange(ref _completed, 1, 0) != 0) return;
                 FinishMessage = message;
-                Done.Set();
+                try { Done.Set(); } catch (ObjectDisposedException) { }
             }
         }
     }

@@ -13,9 +13,9 @@ namespace PosConnector.Providers
         internal static BehPardakhtResult FromLibrary(object raw)
         {
             var type = raw.GetType();
-            // A missing or non-numeric ReturnCode parses to 0 and becomes "00", which IsSuccess
-            // treats as success.
-            int.TryParse(Read(type, raw, "ReturnCode") ?? "", out var code);
+            // A missing or non-numeric ReturnCode is kept as it came, never as a success code.
+            var rawCode = Read(type, raw, "ReturnCode");
+            var parsed = int.TryParse(rawCode ?? "", out var code);
             return new BehPardakhtResult
             {
                 ReqID = Read(type, raw, "ReqID"),
@@ -26,7 +26,7 @@ namespace PosConnector.Providers
                 TransactionDate = Read(type, raw, "TransactionDate"),
                 TransactionTime = Read(type, raw, "TransactionTime"),
                 ReasonCode = Read(type, raw, "ReasonCode"),
-                ReturnCode = code < 100 ? code.ToString("D2") : code.ToString(),
+                ReturnCode = !parsed ? rawCode : code < 100 ? code.ToString("D2") : code.ToString(),
                 TotalAmount = Read(type, raw, "TotalAmount")
             };
         }
@@ -113,8 +113,7 @@ namespace PosConnector.Providers
                 case "178": return "دستگاه کارت خوان مشغول است";
                 case "179": return "رشته ارسالی به کتابخانه به پرداخت نامعتبر است";
                 case "211": return "تراکنش مورد نظر در دستگاه به پرداخت پیدا نشد";
-                // An empty ReturnCode cannot come from FromLibrary, since a missing code becomes
-                // "00". It can only happen when the property is set directly.
+                // A missing or blank ReturnCode from the library gives the first message.
                 default:
                     return string.IsNullOrWhiteSpace(ReturnCode)
                         ? "پاسخ معتبر از دستگاه کارتخوان دریافت نشد"

@@ -17,7 +17,7 @@ namespace PosConnector.Providers
             // Each sale uses a new client, so no handlers or state carry over from an earlier
             // sale.
             var client = new Intek.PcPosLibrary.PCPOS();
-            var completion = new ManualResetEvent(false);
+            using var completion = new ManualResetEvent(false);
             string rawResponse = null;
             int dispatched = 0;
             int completed = 0;
@@ -36,7 +36,8 @@ namespace PosConnector.Providers
                 }
 
                 rawResponse = response;
-                completion.Set();
+                // A response after the sale timed out finds the event already released.
+                try { completion.Set(); } catch (System.ObjectDisposedException) { }
             };
             try
             {
@@ -74,7 +75,8 @@ namespace PosConnector.Providers
                 return PosSaleResult.Uncertain(Provider, "ارسال به کارتخوان پارسیان کامل نشد؛ تراکنش را تطبیق دهید.", exception);
             }
 
-            if (!completion.WaitOne(Settings.TimeoutMilliseconds))
+            // A timeout of zero or less falls back to 120000 ms, as for Sadad.
+            if (!completion.WaitOne(Settings.TimeoutMilliseconds > 0 ? Settings.TimeoutMilliseconds : 120000))
             {
                 return PosSaleResult.Uncertain(Provider, "پاسخی از کارتخوان پارسیان در مهلت مقرر دریافت نشد؛ تراکنش را تطبیق دهید.", null);
             }

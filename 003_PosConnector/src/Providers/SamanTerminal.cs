@@ -71,7 +71,7 @@ namespace PosConnector.Providers
 
         protected override PosSaleResult ExecuteSale(PosSaleRequest request)
         {
-            var completion = new ManualResetEvent(false);
+            using var completion = new ManualResetEvent(false);
             PosResult received = null;
             int dispatched = 0;
             int completed = 0;
@@ -81,7 +81,8 @@ namespace PosConnector.Providers
                 if (Volatile.Read(ref dispatched) == 0) { return; }
                 if (Interlocked.CompareExchange(ref completed, 1, 0) != 0) { return; }
                 received = result;
-                completion.Set();
+                // A result after the sale timed out finds the event already released.
+                try { completion.Set(); } catch (ObjectDisposedException) { }
             };
             try
             {
@@ -106,7 +107,8 @@ namespace PosConnector.Providers
             {
                 return PosSaleResult.Uncertain(Provider, "ارسال به کارتخوان سامان کامل نشد؛ تراکنش را تطبیق دهید.", exception);
             }
-            if (!completion.WaitOne(Settings.TimeoutMilliseconds))
+            // A timeout of zero or less falls back to 120000 ms, as for Sadad.
+            if (!completion.WaitOne(Settings.TimeoutMilliseconds > 0 ? Settings.TimeoutMilliseconds : 120000))
             {
                 return PosSaleResult.Uncertain(Provider, "پاسخی از کارتخوان سامان در مهلت مقرر دریافت نشد؛ تراکنش را تطبیق دهید.", null);
             }
