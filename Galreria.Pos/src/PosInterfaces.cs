@@ -1,8 +1,6 @@
 using System.Threading;
 using System.Threading.Tasks;
 
-using System.Collections.Concurrent;
-
 namespace Galreria.Pos
 {
     public delegate Task PosApprovedHandler(PosPaymentResult result, CancellationToken cancellationToken);
