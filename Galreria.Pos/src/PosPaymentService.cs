@@ -287,8 +287,7 @@ namespace Galreria.Pos
                 return string.Empty;
             }
             int digits = 0;
-            string text = value;
-            for (int i = 0; i < text.Length; i++) { if (char.IsDigit(text[i])) { digits++; } }
+            for (int i = 0; i < value.Length; i++) { if (char.IsDigit(value[i])) { digits++; } }
             // Example: "603799123456" (12 digits, no '*') is dropped, while "6037-99**-****-1234"
             // is kept.
             if (digits > 8 && value.IndexOf('*') < 0)

@@ -99,7 +99,7 @@ namespace Nortalia.PosCommunicatorLib
 
 			for (int i = index; i < index + len; i++)
 			{
-				res = res * 256 + (int)buff[i];
+				res = res * 256 + buff[i];
 			}
 
 			return res;

@@ -401,7 +401,7 @@ namespace Nortalia.PosCommunicatorLib
 					{
 
 					}
-					return CommandResult.SerialPortError; ;
+					return CommandResult.SerialPortError;
 				}
 			}
 			catch
@@ -528,7 +528,7 @@ namespace Nortalia.PosCommunicatorLib
 							return null;
 						}
 
-						bodyLen = bodyLen * 10 + ((int)buff[i] - 48);
+						bodyLen = bodyLen * 10 + (buff[i] - 48);
 
 						if (i == 3)
 						{

@@ -46,6 +46,6 @@ namespace PosConnector
     public interface IPosTerminal
     {
         PosProvider Provider { get; }
-        System.Threading.Tasks.Task<PosSaleResult> SaleAsync(PosSaleRequest request, System.Threading.CancellationToken cancellationToken = default(System.Threading.CancellationToken));
+        Task<PosSaleResult> SaleAsync(PosSaleRequest request, CancellationToken cancellationToken = default(CancellationToken));
     }
 }

@@ -86,13 +86,13 @@ namespace PosConnector.Providers
         /// Only the first of OnTransactionDone or OnFinish is kept; later callbacks are ignored, so
         /// Result and FinishMessage are never both set.
         /// </summary>
-        private sealed class Handler : PosInterface.ITransactionDoneHandler
+        private sealed class Handler : ITransactionDoneHandler
         {
-            public readonly System.Threading.ManualResetEvent Done = new System.Threading.ManualResetEvent(false);
+            public readonly ManualResetEvent Done = new ManualResetEvent(false);
             public TransactionResult Result;
             public string FinishMessage;
             private int _completed;
-            public void OnTransactionDone(PosInterface.TransactionResult result)
+            public void OnTransactionDone(TransactionResult result)
             {
                 if (Interlocked.CompareExchange(ref _completed, 1, 0) != 0) return;
                 Result = result;

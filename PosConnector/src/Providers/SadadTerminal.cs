@@ -47,7 +47,7 @@ namespace PosConnector.Providers
                 || !object.Equals(modemIp.GetValue(modem, null), ip)
                 || !object.Equals(modemPort.GetValue(modem, null), port))
             {
-                throw new System.InvalidOperationException("اتصال داخلی سداد با IP و پورت تنظیم‌شده تطبیق ندارد؛ پرداخت ارسال نشد.");
+                throw new InvalidOperationException("اتصال داخلی سداد با IP و پورت تنظیم‌شده تطبیق ندارد؛ پرداخت ارسال نشد.");
             }
         }
         protected override PosSaleResult ExecuteSale(PosSaleRequest request)
